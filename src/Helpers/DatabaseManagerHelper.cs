@@ -65,7 +65,7 @@ namespace CloudDataRecoveryService.Helpers
                 });
                 // The quota check uses only non-deleted backups, with their dependencies filled
                 // in.
-                Utils.ValidateAndGetLicense(applicationItem.LicenseNumber, applicationItem.VatNumber, 0, firstLevelZero: true, KBused: KBused, backups: backups);
+                Utils.ValidateAndGetLicense(applicationItem.LicenseNumber, applicationItem.VatNumber, 0, checkSize: true, currentKBUsed: KBused, backupsList: backups);
 
                 if(applicationItem.Prefix == "R")
                 {
@@ -108,7 +108,7 @@ namespace CloudDataRecoveryService.Helpers
                 });
                 // The quota check runs before any local work. If it throws, the catch below
                 // schedules a retry marked as a first failure.
-                Utils.ValidateAndGetLicense(applicationItem.LicenseNumber, applicationItem.VatNumber, 0, firstLevelZero: true, KBused: KBused, backups: backups);
+                Utils.ValidateAndGetLicense(applicationItem.LicenseNumber, applicationItem.VatNumber, 0, checkSize: true, currentKBUsed: KBused, backupsList: backups);
 
                 LastBackup lastBackup = GetLastBackup();
 
