@@ -1,0 +1,105 @@
+using CloudDataRecoveryService.Common;
+using CloudDataRecoveryService.Helpers;
+using System;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Timers;
+using Xunit;
+using static CloudDataRecoveryService.Tests.TestEnvironment;
+
+namespace CloudDataRecoveryService.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void StartRemovesSchedulesOfDatabasesElsewhereAndArmsTheEarliest()
+        {
+            Install("G");
+            Install("R");
+            Install("H", withDatabase: false);
+            var hotel = NewLicense("973");
+            var retail = NewLicense("982");
+            var elsewhere = NewLicense("972");
+            Save(Item(retail, "R", DateTime.UtcNow.AddHours(5)), Item(hotel, "G", DateTime.UtcNow.AddHours(2)), Item(elsewhere, "H", DateTime.UtcNow.AddHours(1)));
+            var service = new TestService();
+
+            service.Start();
+            try
+            {
+                Assert.Equal(new[] { retail, hotel }, LocalDatabase.Get().Applications.Select(x => x.LicenseNumber));
+                Assert.Equal(hotel, service.Timer.LicenseNumber);
+                Assert.True(service.Timer.Enabled);
+                Assert.InRange(service.Timer.Interval, TimeSpan.FromMinutes(119).TotalMilliseconds, TimeSpan.FromHours(2).TotalMilliseconds);
+                Assert.False(service.Stopped);
+            }
+            finally
+            {
+                service.Timer.Dispose();
+            }
+        }
+
+        [Fact]
+        public void StartStopsTheServiceWhenNothingIsLeftToSchedule()
+        {
+            Install("H", withDatabase: false);
+            Save(Item(NewLicense("972"), "H", DateTime.UtcNow.AddHours(1)));
+            var service = new TestService();
+
+            service.Start();
+
+            Assert.True(service.Stopped);
+            Assert.Null(service.Timer);
+            Assert.Empty(LocalDatabase.Get().Applications);
+        }
+
+        /// <summary>The timer's elapsed event as the service subscribes to it, for a due backup.</summary>
+        private static TestService Elapse(string license)
+        {
+            var service = new TestService();
+            var args = (ElapsedEventArgs)FormatterServices.GetUninitializedObject(typeof(ElapsedEventArgs));
+            service.OnElapsed(new TimerExtended(license, ApiKey, license.Substring(0, 3)), args);
+            return service;
+        }
+
+        [Fact]
+        public void ADueBackupWhoseLicenceIsRefusedIsFlaggedRetriedInAnHourAndReArmed()
+        {
+            Install("G");
+            var license = NewLicense("973");
+            Save(Item(license, "G", DateTime.UtcNow.AddMinutes(-1)));
+            LastServiceBackupErrorHelper.ClearLastError();
+
+            var service = Elapse(license);
+            try
+            {
+                Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
+                var item = LocalDatabase.Get().Applications.Single();
+                Assert.True(item.RetryAfterFailure);
+                Assert.InRange(item.NextBackupDateTimeUtc.Value, DateTime.UtcNow.AddMinutes(58), DateTime.UtcNow.AddMinutes(61));
+                Assert.Equal(license, service.Timer.LicenseNumber);
+                Assert.True(service.Timer.Enabled);
+            }
+            finally
+            {
+                service.Timer?.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ADueBackupWhoseDatabaseHasLeftThisMachineIsSkipped()
+        {
+            Install("G");
+            var license = NewLicense("973");
+            Save(Item(license, "G", DateTime.UtcNow.AddMinutes(-1)));
+            Install("G", withDatabase: false);
+            LastServiceBackupErrorHelper.ClearLastError();
+
+            var service = Elapse(license);
+
+            // No backup was tried, so nothing failed; the schedule is then cleaned up.
+            Assert.False(LastServiceBackupErrorHelper.ExistsLastError());
+            Assert.Empty(LocalDatabase.Get().Applications);
+            Assert.True(service.Stopped);
+        }
+    }
+}
