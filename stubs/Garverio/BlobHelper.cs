@@ -20,8 +20,8 @@ namespace Garverio.Azure.CloudStorage
         public static async Task UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(string sasUri, string blobId, Stream stream, string licenseNumber)
         {
             var container = new UriBuilder(sasUri);
-            container.Path = container.Path.TrimEnd('/') + "/" + Uri.EscapeDataString(blobId);
-            string blobUri = container.Uri.ToString();
+            container.Path = container.Path.TrimEnd('/') + "/" + blobId;
+            string blobUri = container.Uri.AbsoluteUri;
 
             using (var client = new HttpClient())
             {
