@@ -8,7 +8,7 @@ mkdir -p logs
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 start() { # port, command...
   local port=$1; shift
-  up "$port" || nohup "$@" >"logs/$port.log" 2>&1 &
+  up "$port" || { nohup "$@" >"logs/$port.log" 2>&1 </dev/null & }
 }
 start 10000 node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --location logs/azurite --skipApiVersionCheck --silent
 start 7071 node cloud-api.js
