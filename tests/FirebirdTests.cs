@@ -46,9 +46,9 @@ namespace CloudDataRecoveryService.Tests
             ((Task)method.Invoke(new DatabaseManagerHelper(license), new object[] { level })).GetAwaiter().GetResult();
         }
 
-        private static string ConnectionString(string database, string user = "SYSDBA", string password = null)
+        private static string ConnectionString(string database)
         {
-            return new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = database, UserID = user, Password = password ?? SysdbaPassword }.ToString();
+            return new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = database, UserID = "SYSDBA", Password = SysdbaPassword }.ToString();
         }
 
         private static List<string> Query(string database, string sql)
