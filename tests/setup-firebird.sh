@@ -23,8 +23,17 @@ install -d -o firebird -g firebird $data $data/bin $data/AZIENDE $data/DB
 printf '#!/bin/bash\nexec /usr/bin/nbackup "${@//\\\\//}"\n' > $data/bin/nbackup.exe
 chmod +x $data/bin/nbackup.exe
 
+# All aliases are written first. The server re-reads databases.conf only when its modification
+# time (in whole seconds) differs from the one it last read, so the file is then touched a second
+# later, after any read in the second it was written.
+for entry in AZIENDE/P_CFG AZIENDE/P_HOTEL~UNO AZIENDE/P_HOTEL~DUE DB/SHOPAUTO; do
+  alias=${entry#*/}
+  grep -qx "$alias = $data/$entry.FDB" $conf/databases.conf || { sed -i "/^$alias = /d" $conf/databases.conf; echo "$alias = $data/$entry.FDB" >> $conf/databases.conf; }
+done
+sleep 1
+touch $conf/databases.conf
+
 create() { # folder, alias, owner, sql
-  grep -qx "$2 = $data/$1/$2.FDB" $conf/databases.conf || { sed -i "/^$2 = /d" $conf/databases.conf; echo "$2 = $data/$1/$2.FDB" >> $conf/databases.conf; }
   [ -f "$data/$1/$2.FDB" ] || isql-fb -q <<SQL
 CREATE DATABASE 'localhost:$data/$1/$2.FDB' USER '$3' PASSWORD '$3';
 $4
