@@ -4,6 +4,7 @@ using CloudDataRecoveryService.Helpers;
 using CloudDataRecoveryService.Models;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 using static CloudDataRecoveryService.Tests.TestEnvironment;
@@ -121,6 +122,25 @@ namespace CloudDataRecoveryService.Tests
             Assert.Contains("Status licenza errato", Assert.Throws<Exception>(() => Utils.ValidateLicense(License(status: 3, modules: "LTD MODULOCLOUDREC"))).Message);
             Assert.Contains("scaduta", Assert.Throws<Exception>(() => Utils.ValidateLicense(License(expiresInDays: -1, modules: "LTD MODULOCLOUDREC"))).Message);
             Assert.Contains("modulo di backup cloud", Assert.Throws<Exception>(() => Utils.ValidateLicense(License(modules: "LS EASYAVA"))).Message);
+        }
+
+        [Fact]
+        public void CompressZipsFilesThatExtractAllGetsBack()
+        {
+            var folder = Path.Combine(Root, "zip");
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            Directory.CreateDirectory(Path.Combine(folder, "out"));
+            var files = new[] { "a.txt", "b.txt" }.Select(x => Path.Combine(folder, x)).ToList();
+            files.ForEach(x => File.WriteAllText(x, "content of " + Path.GetFileName(x)));
+
+            Utils.Compress(Path.Combine(folder, "files.zip"), files);
+            Utils.ExtractAll(Path.Combine(folder, "files.zip"), Path.Combine(folder, "out"));
+
+            Assert.Equal("content of a.txt", File.ReadAllText(Path.Combine(folder, "out", "a.txt")));
+            Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(folder, "out", "b.txt")));
         }
     }
 }

@@ -1,6 +1,7 @@
 using CloudDataRecoveryService.Common;
 using CloudDataRecoveryService.Helpers;
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Timers;
@@ -68,11 +69,14 @@ namespace CloudDataRecoveryService.Tests
             var license = NewLicense("973");
             Save(Item(license, "G", DateTime.UtcNow.AddMinutes(-1)));
             LastServiceBackupErrorHelper.ClearLastError();
+            var flag = Path.Combine(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]), "FLAG_FILE_BACKUP_LAST_ERROR");
+            File.Delete(flag);
 
             var service = Elapse(license);
             try
             {
                 Assert.True(LastServiceBackupErrorHelper.ExistsLastError());
+                Assert.True(File.Exists(flag));
                 var item = LocalDatabase.Get().Applications.Single();
                 Assert.True(item.RetryAfterFailure);
                 Assert.InRange(item.NextBackupDateTimeUtc.Value, DateTime.UtcNow.AddMinutes(58), DateTime.UtcNow.AddMinutes(61));

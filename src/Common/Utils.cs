@@ -213,7 +213,7 @@ namespace CloudDataRecoveryService.Common
         public static void Compress(string fileName, IEnumerable<string> files)
         {
             using (var fileStream = File.OpenWrite(fileName))
-            using (var writer = WriterFactory.Open(fileStream, ArchiveType.Zip, CompressionType.GZip))
+            using (var writer = WriterFactory.Open(fileStream, ArchiveType.Zip, CompressionType.Deflate))
             {
                 foreach (string file in files)
                     writer.Write(Path.GetFileName(file),  file);

@@ -12,9 +12,8 @@ namespace CloudDataRecoveryService.Helpers
                 string fileName = "FLAG_FILE_BACKUP_LAST_ERROR";
 
                 // Quotes are stripped from the command line to get the executable's folder; the
-                // file name is appended with no separator, so the flag file sits beside that
-                // folder, not inside it.
-                return Path.GetDirectoryName(Environment.CommandLine.Replace("\"", "")) + fileName;
+                // flag file sits inside that folder.
+                return Path.Combine(Path.GetDirectoryName(Environment.CommandLine.Replace("\"", "")), fileName);
             }
         }
 
