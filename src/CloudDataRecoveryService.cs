@@ -87,10 +87,10 @@ namespace CloudDataRecoveryService
                 var endProcess = true;
                 if (timer != null)
                 {
+                    // OnElapsed stops the timer while its backup runs: wait for the run to end.
                     if (!timer.Enabled)
                     {
                         endProcess = false;
-                        break;
                     }
                 }
 
@@ -197,10 +197,11 @@ namespace CloudDataRecoveryService
                 timer = new TimerExtended(licenseNumber, apiKey, softwareType);
 
                 // The interval is the time left until the due moment, both in UTC. A backup due in
-                // 2 hours gives 7,200,000 ms.
+                // 2 hours gives 7,200,000 ms. A timer takes at most int.MaxValue ms (about 24.8
+                // days): a later date gets that much, and OnElapsed arms the timer again.
                 TimeSpan span = (NextBackupDateTimeUtc - DateTime.UtcNow);
                 Log.Information("span: " + span);
-                int millisecondInterval = (int)span.TotalMilliseconds;
+                int millisecondInterval = (int)Math.Min(span.TotalMilliseconds, int.MaxValue);
 
                 // Se è negativo, esegui dopo 15 secondi
                 if (millisecondInterval < 0)
@@ -311,6 +312,14 @@ namespace CloudDataRecoveryService
             catch (Exception ex)
             {
                 Log.Error(ex, "Errore durante lo stop del timer per License={LicenseNumber}", licenceNumber);
+            }
+
+            // The longest interval ended before the backup's date: the timer is armed again.
+            if (currentTimer.Interval == int.MaxValue)
+            {
+                timer = null;
+                prepareNextTimer();
+                return;
             }
 
             // Verifica se il database è in locale

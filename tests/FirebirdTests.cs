@@ -1,6 +1,9 @@
 using CloudDataRecoveryService.Helpers;
 using CloudDataRecoveryService.Models;
 using FirebirdSql.Data.FirebirdClient;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using SharpCompress.Archives;
 using System;
 using System.Collections.Generic;
@@ -9,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using static CloudDataRecoveryService.Tests.TestEnvironment;
@@ -134,6 +138,61 @@ namespace CloudDataRecoveryService.Tests
             Process.Start("chmod", "a+rw \"" + restored + "\"").WaitForExit();
             Assert.Equal(new[] { "L0 " + license, "L1 " + license }, Query(restored, "SELECT NOTA FROM PRENOTAZIONI WHERE NOTA LIKE '% " + license + "' ORDER BY NOTA"));
             Assert.True(File.Exists(Path.Combine(installPath, "AZIENDE", "P_CFG.FDB")));
+        }
+
+        /// <summary>What the restore asks of the Windows service manager, as its stand-in logs it.</summary>
+        private class ServiceManagerCalls : List<string>, ILogEventSink
+        {
+            public void Emit(LogEvent logEvent)
+            {
+                if (logEvent.MessageTemplate.Text.StartsWith("WindowsServiceHelper"))
+                {
+                    Add(logEvent.MessageTemplate.Text.Split(' ')[2]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ARestoreThatFailsThrowsAndLeavesTheServerRunning()
+        {
+            var calls = new ServiceManagerCalls();
+            Log.Logger = new LoggerConfiguration().WriteTo.Sink(calls).CreateLogger();
+            try
+            {
+                var hotel = Save("974", "P");
+                Backup(hotel, 0);
+                var installPath = Install("P");
+                var model = LocalDatabase.Get();
+                var binDirectory = model.FirebirdConfiguration.BinDirectory;
+
+                // nbackup rebuilds the database but exits with an error.
+                var failingBin = Directory.CreateDirectory(Path.Combine(Root, "failing-bin")).FullName;
+                File.WriteAllText(Path.Combine(failingBin, "nbackup.exe"), "#!/bin/bash\n" + binDirectory + "nbackup.exe \"$@\"\nexit 1\n");
+                Process.Start("chmod", "+x \"" + Path.Combine(failingBin, "nbackup.exe") + "\"").WaitForExit();
+                model.FirebirdConfiguration.BinDirectory = failingBin + "/";
+                LocalDatabase.Set(model);
+                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(Registered(hotel).Single().Item.Id));
+                Assert.Empty(calls);
+
+                // The copy into the product's folder fails: the server is started again all the
+                // same. (A restore's folder is named to the second.)
+                Thread.Sleep(1000);
+                model.FirebirdConfiguration.BinDirectory = binDirectory;
+                LocalDatabase.Set(model);
+                Directory.Delete(Path.Combine(installPath, "AZIENDE"), true);
+                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(Registered(hotel).Single().Item.Id));
+                Assert.Equal(new[] { "stop", "start" }, calls);
+
+                var retail = Save("982", "R");
+                Backup(retail, 0);
+                Directory.Delete(Path.Combine(Install("R"), "DB"), true);
+                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(retail).Restore(Registered(retail).Single().Item.Id));
+                Assert.Equal(new[] { "stop", "start", "stop", "start" }, calls);
+            }
+            finally
+            {
+                Log.CloseAndFlush();
+            }
         }
 
         [Fact]

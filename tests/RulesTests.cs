@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using static CloudDataRecoveryService.Tests.TestEnvironment;
 
@@ -47,6 +48,7 @@ namespace CloudDataRecoveryService.Tests
         {
             Assert.Null(new LastBackup().GetLevel("973001", null, 3));
             Assert.Equal(0, GetLevel(null, null, null));
+            Assert.Equal(0, GetLevel(null, Level(5, 3), Level(1, 3)));
             Assert.Equal(0, GetLevel(Level(168, 3), Level(1, 3), Level(0, 3)));
             Assert.Equal(1, GetLevel(Level(10, 3), null, Level(1, 3)));
             Assert.Equal(0, GetLevel(Level(10, 3), Level(5, 2), null));
@@ -136,11 +138,25 @@ namespace CloudDataRecoveryService.Tests
             var files = new[] { "a.txt", "b.txt" }.Select(x => Path.Combine(folder, x)).ToList();
             files.ForEach(x => File.WriteAllText(x, "content of " + Path.GetFileName(x)));
 
+            // An older, larger file of the same name is replaced whole.
+            File.WriteAllBytes(Path.Combine(folder, "files.zip"), new byte[100000]);
+
             Utils.Compress(Path.Combine(folder, "files.zip"), files);
             Utils.ExtractAll(Path.Combine(folder, "files.zip"), Path.Combine(folder, "out"));
 
             Assert.Equal("content of a.txt", File.ReadAllText(Path.Combine(folder, "out", "a.txt")));
             Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(folder, "out", "b.txt")));
+            // An entry that cannot be written fails the extraction.
+            Directory.CreateDirectory(Path.Combine(folder, "locked", "b.txt"));
+            Assert.ThrowsAny<Exception>(() => Utils.ExtractAll(Path.Combine(folder, "files.zip"), Path.Combine(folder, "locked")));
+        }
+
+        [Fact]
+        public async Task ProcessWaitForExitEndsWhenTheChildFillsItsErrorStreamFirst()
+        {
+            var run = Task.Run(() => Utils.ProcessWaitForExit("sh", "-c \"yes | head -c 1000000 >&2\""));
+
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(20000)));
         }
     }
 }

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using System.Timers;
 using Xunit;
 using static CloudDataRecoveryService.Tests.TestEnvironment;
@@ -53,13 +54,56 @@ namespace CloudDataRecoveryService.Tests
             Assert.Empty(LocalDatabase.Get().Applications);
         }
 
+        private static readonly ElapsedEventArgs Args = (ElapsedEventArgs)FormatterServices.GetUninitializedObject(typeof(ElapsedEventArgs));
+
         /// <summary>The timer's elapsed event as the service subscribes to it, for a due backup.</summary>
         private static TestService Elapse(string license)
         {
             var service = new TestService();
-            var args = (ElapsedEventArgs)FormatterServices.GetUninitializedObject(typeof(ElapsedEventArgs));
-            service.OnElapsed(new TimerExtended(license, ApiKey, license.Substring(0, 3)), args);
+            service.OnElapsed(new TimerExtended(license, ApiKey, license.Substring(0, 3)), Args);
             return service;
+        }
+
+        [Fact]
+        public void ABackupDueLaterThanATimersLongestIntervalWaitsForItsDate()
+        {
+            Install("G");
+            var license = NewLicense("973");
+            var due = DateTime.UtcNow.AddDays(28);
+            Save(Item(license, "G", due, BackupTypeEnum.Month));
+            LastServiceBackupErrorHelper.ClearLastError();
+            var service = new TestService();
+
+            service.Start();
+            var first = service.Timer;
+            try
+            {
+                Assert.Equal(int.MaxValue, first.Interval);
+                // That interval ends before the date: the timer is armed again, and nothing runs.
+                service.OnElapsed(first, Args);
+                Assert.False(LastServiceBackupErrorHelper.ExistsLastError());
+                Assert.Equal(due, LocalDatabase.Get().Applications.Single().NextBackupDateTimeUtc.Value.ToUniversalTime());
+                Assert.NotSame(first, service.Timer);
+                Assert.True(service.Timer.Enabled);
+            }
+            finally
+            {
+                service.Timer?.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task StopWaitsForTheRunningBackup()
+        {
+            var service = new TestService();
+            // OnElapsed keeps its timer stopped while the backup runs.
+            service.Timer = new TimerExtended(NewLicense("973"), ApiKey, "973");
+
+            var stop = Task.Run(() => service.Stop());
+            Assert.NotSame(stop, await Task.WhenAny(stop, Task.Delay(3000)));
+            // The backup ended.
+            service.Timer = null;
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(10000)));
         }
 
         [Fact]

@@ -84,8 +84,14 @@ namespace CloudDataRecoveryService.Tests
 
         public void Start() => OnStart(new string[0]);
 
-        public TimerExtended Timer => (TimerExtended)typeof(CloudDataRecoveryService)
-            .GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(this);
+        private static readonly System.Reflection.FieldInfo TimerField = typeof(CloudDataRecoveryService)
+            .GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        public TimerExtended Timer
+        {
+            get => (TimerExtended)TimerField.GetValue(this);
+            set => TimerField.SetValue(this, value);
+        }
 
         protected override void OnStop()
         {

@@ -149,33 +149,39 @@ namespace CloudDataRecoveryService.Common
         {
             try
             {
-                Process process = new Process();
-                ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                startInfo.CreateNoWindow = true;
+                using (Process process = new Process())
+                {
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.CreateNoWindow = true;
 
-                startInfo.UseShellExecute = false;
-                startInfo.RedirectStandardOutput = true;
-                startInfo.RedirectStandardError = true;
-
-
-                startInfo.FileName = command;
-                startInfo.Arguments = argument;
+                    startInfo.UseShellExecute = false;
+                    startInfo.RedirectStandardOutput = true;
+                    startInfo.RedirectStandardError = true;
 
 
-                process.StartInfo = startInfo;
-                process.Start();
-                string standardoutput = process.StandardOutput.ReadToEnd();
-                if (!string.IsNullOrEmpty(standardoutput))
-                    Log.Information(standardoutput);
-
-                string standarderror = process.StandardError.ReadToEnd();
-                if (!string.IsNullOrEmpty(standarderror))
-                    Log.Error(standarderror);
+                    startInfo.FileName = command;
+                    startInfo.Arguments = argument;
 
 
-                process.WaitForExit();
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    // Standard error is read alongside standard output, so a child that fills it
+                    // first does not block.
+                    var standarderrorTask = process.StandardError.ReadToEndAsync();
+                    string standardoutput = process.StandardOutput.ReadToEnd();
+                    if (!string.IsNullOrEmpty(standardoutput))
+                        Log.Information(standardoutput);
 
+                    string standarderror = standarderrorTask.Result;
+                    if (!string.IsNullOrEmpty(standarderror))
+                        Log.Error(standarderror);
+
+
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                        throw new Exception(command + " exited with code " + process.ExitCode + ": " + standarderror);
+                }
             }
             catch (Exception ex) { throw ex; }
         }
@@ -200,9 +206,11 @@ namespace CloudDataRecoveryService.Common
                 {
                     string setupPathFileName = workingSpaceDirectory + "\\" + matchString.Replace("https://updates.example/app-update/downloads/", "");
 
-                    System.Net.WebClient client = new WebClient();
-                    Console.WriteLine("Downloading File \"{0}\" from \"{1}\"", matchString, setupPathFileName);
-                    client.DownloadFile(matchString, setupPathFileName);
+                    using (System.Net.WebClient client = new WebClient())
+                    {
+                        Console.WriteLine("Downloading File \"{0}\" from \"{1}\"", matchString, setupPathFileName);
+                        client.DownloadFile(matchString, setupPathFileName);
+                    }
                     return new DownloadSetupAsynchResult() { SetupPathFileName = setupPathFileName, Success = true };
                 }
             }
@@ -212,7 +220,7 @@ namespace CloudDataRecoveryService.Common
 
         public static void Compress(string fileName, IEnumerable<string> files)
         {
-            using (var fileStream = File.OpenWrite(fileName))
+            using (var fileStream = File.Create(fileName))
             using (var writer = WriterFactory.Open(fileStream, ArchiveType.Zip, CompressionType.Deflate))
             {
                 foreach (string file in files)
@@ -237,15 +245,11 @@ namespace CloudDataRecoveryService.Common
                         {
                             if (!entry.IsDirectory)
                             {
-                                try
+                                entry.WriteToDirectory(destinationDirectory, new ExtractionOptions()
                                 {
-                                    entry.WriteToDirectory(destinationDirectory, new ExtractionOptions()
-                                    {
-                                        ExtractFullPath = true,
-                                        Overwrite = true
-                                    });
-                                }
-                                catch (Exception) { }
+                                    ExtractFullPath = true,
+                                    Overwrite = true
+                                });
                             }
                         }
 

@@ -369,8 +369,8 @@ namespace CloudDataRecoveryService.Helpers
                 var maskedParameters = " -u " + localDatabaseModel.FirebirdConfiguration.GetUser(applicationItem.Prefix, true).Username +
                     " -p ***** -b " + level + " " + alias + " \"" + backupFile + "\"";
                 Utils.ProcessWaitForExit(filename, parameters);
-                // The process outcome is judged only by whether the backup file exists. An nbackup
-                // error that still leaves a file behind passes this check.
+                // The process throws when nbackup exits with an error; a backup file must also
+                // exist.
                 if (!File.Exists(backupFile))
                 {
                     throw new Exception("Error on backupOnLocalHardDisk(" + alias + ") command =>  " + filename + " \"" + maskedParameters + "\"");
@@ -478,41 +478,47 @@ namespace CloudDataRecoveryService.Helpers
                 // version uses the guardian service.
                 string windowsServiceName = localDatabaseModel.FirebirdConfiguration.FBMajorVersion == "4" ? "FirebirdServerDefaultInstance" : "FirebirdGuardianDefaultInstance";
                 WindowsServiceHelper.Stop(windowsServiceName, 15000);
-                // This extra wait after the stop gives the server time to release its locks on the
-                // database files before they are overwritten.
-                Thread.Sleep(8000);
+                try
+                {
+                    // This extra wait after the stop gives the server time to release its locks on
+                    // the database files before they are overwritten.
+                    Thread.Sleep(8000);
 
-                string installPath = GetInstallPath();
-                if (applicationItem.Prefix == "R")
-                {
-                    // A failed copy is logged, not thrown, so the server is still restarted below.
-                    // The restore can therefore finish with some databases not replaced.
-                    try
+                    string installPath = GetInstallPath();
+                    if (applicationItem.Prefix == "R")
                     {
-                        System.IO.File.Copy(localBackupDirectory + $"\\{RETAIL_SHOP_ALIAS}.FDB", installPath + "\\DB\\" + RETAIL_SHOP_ALIAS + ".FDB", true);
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error("File.Copy RETAIL => {ex}", ex);
-                    }
-                }
-                else
-                {
-                    foreach (var db in databaseList)
-                    {
+                        // A failed copy is logged and thrown; the server is started again below.
                         try
                         {
-                            System.IO.File.Copy(localBackupDirectory + db.Alias + ".FDB", installPath + "\\AZIENDE\\" + db.Alias + ".FDB", true);
+                            System.IO.File.Copy(localBackupDirectory + $"\\{RETAIL_SHOP_ALIAS}.FDB", installPath + "\\DB\\" + RETAIL_SHOP_ALIAS + ".FDB", true);
                         }
                         catch (Exception ex)
                         {
-                            Log.Error("File.Copy HOTEL {alias} => {ex}", db.Alias, ex);
+                            Log.Error("File.Copy RETAIL => {ex}", ex);
+                            throw;
+                        }
+                    }
+                    else
+                    {
+                        foreach (var db in databaseList)
+                        {
+                            try
+                            {
+                                System.IO.File.Copy(localBackupDirectory + db.Alias + ".FDB", installPath + "\\AZIENDE\\" + db.Alias + ".FDB", true);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Error("File.Copy HOTEL {alias} => {ex}", db.Alias, ex);
+                                throw;
+                            }
                         }
                     }
                 }
-
-                // The server is started again only after every copy has been tried.
-                WindowsServiceHelper.Start(windowsServiceName, 15000);
+                finally
+                {
+                    // The server is started again even when the install path or a copy fails.
+                    WindowsServiceHelper.Start(windowsServiceName, 15000);
+                }
 
                 Directory.Delete(localBackupDirectory, true);
             }
@@ -536,8 +542,7 @@ namespace CloudDataRecoveryService.Helpers
             {
                 Log.Information("RebuildFirebirdDatabase starting " + fdbFilename + ".");
 
-                // Rebuild errors are logged and swallowed. A failed rebuild is noticed only if the
-                // later copy of the .FDB file fails.
+                // A rebuild error is logged and thrown, before the server is stopped.
                 var filename = localDatabaseModel.FirebirdConfiguration.BinDirectory + "\\nbackup.exe";
                 var parameters = " -r \"" + fdbFilename + "\" " + string.Join(" ", nbkFilename);
                 Log.Information(filename + " " + parameters);
@@ -546,6 +551,7 @@ namespace CloudDataRecoveryService.Helpers
             catch (Exception ex)
             {
                 Log.Error("Error while backupOnLocalHardDisk {fdbFilename}: {ex}", fdbFilename, ex);
+                throw;
             }
         }
 

@@ -194,32 +194,33 @@ namespace CloudDataRecoveryService.Helpers
         public static string Get(string url)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-            if (response.StatusCode == HttpStatusCode.OK)
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
-                Stream receiveStream = response.GetResponseStream();
-                StreamReader readStream = null;
-
-                // Without a server-declared charset the reader falls back to its default encoding.
-                if (string.IsNullOrWhiteSpace(response.CharacterSet))
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    readStream = new StreamReader(receiveStream);
+                    Stream receiveStream = response.GetResponseStream();
+                    StreamReader readStream = null;
+
+                    // Without a server-declared charset the reader falls back to its default encoding.
+                    if (string.IsNullOrWhiteSpace(response.CharacterSet))
+                    {
+                        readStream = new StreamReader(receiveStream);
+                    }
+                    else
+                    {
+                        readStream = new StreamReader(receiveStream, Encoding.GetEncoding(response.CharacterSet));
+                    }
+
+                    string data = readStream.ReadToEnd();
+
+                    response.Close();
+                    readStream.Close();
+
+                    return data;
                 }
-                else
-                {
-                    readStream = new StreamReader(receiveStream, Encoding.GetEncoding(response.CharacterSet));
-                }
 
-                string data = readStream.ReadToEnd();
-
-                response.Close();
-                readStream.Close();
-
-                return data;
+                throw new Exception(response.StatusDescription);
             }
-
-            throw new Exception(response.StatusDescription);
         }
     }
 }

@@ -30,11 +30,10 @@ namespace CloudDataRecoveryService.Models
                 return null;
             }
 
-            // With no earlier backups at all, only a full backup can be restored from, so the
-            // level is 0.
-            if (BackupL0 == null && BackupL1 == null && BackupL2 == null)
+            // With no full backup, nothing later can be restored from, so the level is 0.
+            if (BackupL0 == null)
             {
-                Log.Information("GetLevel (BackupL0 == null && BackupL1 == null && BackupL2 == null) L0 => {licenseNumber}", licenseNumber);
+                Log.Information("GetLevel (BackupL0 == null) L0 => {licenseNumber}", licenseNumber);
                 return 0;
             }
             else
@@ -112,9 +111,9 @@ namespace CloudDataRecoveryService.Models
                 return null;
             }
 
-            if (BackupL0 == null && BackupL1 == null && BackupL2 == null)
+            if (BackupL0 == null)
             {
-                Log.Information("GetLevel (BackupL0 == null && BackupL1 == null && BackupL2 == null) L0 => {licenseNumber}", licenseNumber);
+                Log.Information("GetLevel (BackupL0 == null) L0 => {licenseNumber}", licenseNumber);
                 return 0;
             }
             else
