@@ -161,6 +161,7 @@ namespace CloudDataRecoveryService.Tests
             {
                 var hotel = Save("974", "P");
                 Backup(hotel, 0);
+                var id = Registered(hotel).Single().Item.Id;
                 var installPath = Install("P");
                 var model = LocalDatabase.Get();
                 var binDirectory = model.FirebirdConfiguration.BinDirectory;
@@ -171,7 +172,7 @@ namespace CloudDataRecoveryService.Tests
                 Process.Start("chmod", "+x \"" + Path.Combine(failingBin, "nbackup.exe") + "\"").WaitForExit();
                 model.FirebirdConfiguration.BinDirectory = failingBin + "/";
                 LocalDatabase.Set(model);
-                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(Registered(hotel).Single().Item.Id));
+                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(id));
                 Assert.Empty(calls);
 
                 // The copy into the product's folder fails: the server is started again all the
@@ -180,7 +181,7 @@ namespace CloudDataRecoveryService.Tests
                 model.FirebirdConfiguration.BinDirectory = binDirectory;
                 LocalDatabase.Set(model);
                 Directory.Delete(Path.Combine(installPath, "AZIENDE"), true);
-                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(Registered(hotel).Single().Item.Id));
+                Assert.ThrowsAny<Exception>(() => new DatabaseManagerHelper(hotel).Restore(id));
                 Assert.Equal(new[] { "stop", "start" }, calls);
 
                 var retail = Save("982", "R");
