@@ -37,7 +37,7 @@ namespace CloudDataRecoveryService
         /// </summary>
         protected override void OnStart(string[] args)
         {
-            var __sw = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
                 Log.Information("=== OnStart ENTER ===");
@@ -50,29 +50,29 @@ namespace CloudDataRecoveryService
                 Log.Information("Is64BitProcess: {Is64BitProcess}", Environment.Is64BitProcess);
 
                 Log.Information("LocalDB path: {LocalDbPath}", LocalDatabase.LocalDatabaseFilename);
-                var __snap = LocalDatabase.Get();
+                var snapshot = LocalDatabase.Get();
                 // The API key is logged only as present or absent, never its value.
-                Log.Information("LocalDB snapshot at OnStart - ApiKey={ApiKey}, Apps={AppsCount}", string.IsNullOrEmpty(__snap.ApiKey) ? "(none)" : "***", (__snap.Applications?.Count ?? 0));
+                Log.Information("LocalDB snapshot at OnStart - ApiKey={ApiKey}, Apps={AppsCount}", string.IsNullOrEmpty(snapshot.ApiKey) ? "(none)" : "***", (snapshot.Applications?.Count ?? 0));
 
-                var __cleanup = Stopwatch.StartNew();
+                var cleanupStopwatch = Stopwatch.StartNew();
                 Log.Information("OnStart -> CleanupInvalidScheduledBackups START");
                 CleanupInvalidScheduledBackups();
-                __cleanup.Stop();
-                Log.Information("OnStart -> CleanupInvalidScheduledBackups END ({ElapsedMs} ms)", __cleanup.ElapsedMilliseconds);
+                cleanupStopwatch.Stop();
+                Log.Information("OnStart -> CleanupInvalidScheduledBackups END ({ElapsedMs} ms)", cleanupStopwatch.ElapsedMilliseconds);
 
-                var __prepare = Stopwatch.StartNew();
+                var prepareStopwatch = Stopwatch.StartNew();
                 Log.Information("OnStart -> prepareNextTimer START");
                 prepareNextTimer();
-                __prepare.Stop();
-                Log.Information("OnStart -> prepareNextTimer END ({ElapsedMs} ms)", __prepare.ElapsedMilliseconds);
+                prepareStopwatch.Stop();
+                Log.Information("OnStart -> prepareNextTimer END ({ElapsedMs} ms)", prepareStopwatch.ElapsedMilliseconds);
 
-                __sw.Stop();
-                Log.Information("=== OnStart EXIT OK ({ElapsedMs} ms) ===", __sw.ElapsedMilliseconds);
+                stopwatch.Stop();
+                Log.Information("=== OnStart EXIT OK ({ElapsedMs} ms) ===", stopwatch.ElapsedMilliseconds);
             }
-            catch (Exception __ex)
+            catch (Exception ex)
             {
-                __sw.Stop();
-                Log.Fatal(__ex, "=== OnStart FAILED after {ElapsedMs} ms ===", __sw.ElapsedMilliseconds);
+                stopwatch.Stop();
+                Log.Fatal(ex, "=== OnStart FAILED after {ElapsedMs} ms ===", stopwatch.ElapsedMilliseconds);
                 throw;
             }
         }
@@ -160,7 +160,7 @@ namespace CloudDataRecoveryService
                 // For example, "ABC123" gives "ABC". Ordering by date picks the earliest,
                 // including overdue ones.
                 var applicationItem = localDatabase.Applications
-                    .Where(x => x.NextBackupDateTimeUtc.HasValue && x.BackupType.Value != 0 && !string.IsNullOrWhiteSpace(x.LicenseNumber) && x.LicenseNumber.Length >= 3)
+                    .Where(x => x.NextBackupDateTimeUtc.HasValue && x.BackupType.Value != BackupTypeEnum.Suspended && !string.IsNullOrWhiteSpace(x.LicenseNumber) && x.LicenseNumber.Length >= 3)
                     .OrderBy(x => x.NextBackupDateTimeUtc).FirstOrDefault();
 
                 Log.Information("applicationItem: " + JsonConvert.SerializeObject(applicationItem));
@@ -230,7 +230,7 @@ namespace CloudDataRecoveryService
                 Log.Information("Timer.Enabled = {Enabled}, Timer.AutoReset = {AutoReset}", timer.Enabled, timer.AutoReset);
 
                 Log.Logger.Information("CHECKPOINT: Timer creato e avviato - waiting for elapsed event...");
-                System.Threading.Tasks.Task.Delay(100).Wait(); // Dai tempo al timer di inizializzarsi
+                Task.Delay(100).Wait(); // Dai tempo al timer di inizializzarsi
             }
             catch (Exception ex)
             {
