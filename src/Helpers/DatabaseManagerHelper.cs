@@ -29,7 +29,7 @@ namespace CloudDataRecoveryService.Helpers
 
         public DatabaseManagerHelper(string licenseNumber)
         {
-            localDatabaseModel = LocalDatabase.Get(); ;
+            localDatabaseModel = LocalDatabase.Get();
             applicationItem = localDatabaseModel.Applications.FirstOrDefault(x => x.LicenseNumber == licenseNumber);
             // Licence data is fetched only for a non-blank licence number. Otherwise
             // apiResponseLicense stays null.
@@ -54,8 +54,8 @@ namespace CloudDataRecoveryService.Helpers
 
                 var KBused = await Utils.CalculateKBUsed(applicationItem.LicenseNumber);
 
-                var wResponseApiGetBackups = await Task.Run(() => Utils.getRecoveryBackups(applicationItem.LicenseNumber, localDatabaseModel));
-                var backups = wResponseApiGetBackups.Response.Where(x => x.Deleted == false).ToList();
+                var responseApiGetBackups = await Task.Run(() => Utils.getRecoveryBackups(applicationItem.LicenseNumber, localDatabaseModel));
+                var backups = responseApiGetBackups.Response.Where(x => x.Deleted == false).ToList();
                 backups.ForEach(backup =>
                 {
                     if (backup.Dependencies == null)
@@ -97,8 +97,8 @@ namespace CloudDataRecoveryService.Helpers
 
                 var KBused = await Utils.CalculateKBUsed(applicationItem.LicenseNumber);
 
-                var wResponseApiGetBackups = await Task.Run(() => Utils.getRecoveryBackups(applicationItem.LicenseNumber, localDatabaseModel));
-                var backups = wResponseApiGetBackups.Response.Where(x => x.Deleted == false).ToList();
+                var responseApiGetBackups = await Task.Run(() => Utils.getRecoveryBackups(applicationItem.LicenseNumber, localDatabaseModel));
+                var backups = responseApiGetBackups.Response.Where(x => x.Deleted == false).ToList();
                 backups.ForEach(backup =>
                 {
                     if (backup.Dependencies == null)
@@ -128,13 +128,13 @@ namespace CloudDataRecoveryService.Helpers
                 }
                 else
                 {
-                    var nbkExeFilesCount = 1;
-                    var HotelBackupConfiguration = GetHotelBackupConfiguration(applicationItem.Prefix, localDatabaseModel);
+                    var cfgFilesCount = 1;
+                    var hotelBackupConfiguration = GetHotelBackupConfiguration(applicationItem.Prefix, localDatabaseModel);
                     var cfgConnectionString = localDatabaseModel.FirebirdConfiguration.GetConnectionString(applicationItem.Prefix + "_CFG", applicationItem.Prefix, true);
-                    var databasesList = FirebirdProvider.GetHotelDatabases(HotelBackupConfiguration, cfgConnectionString);
+                    var databasesList = FirebirdProvider.GetHotelDatabases(hotelBackupConfiguration, cfgConnectionString);
                     // The file count is the hotel databases plus one, for the _CFG database that
                     // is always backed up too.
-                    var level = lastBackup.GetLevel(applicationItem.LicenseNumber, applicationItem.NextBackupDateTimeUtc, databasesList.Count() + nbkExeFilesCount);
+                    var level = lastBackup.GetLevel(applicationItem.LicenseNumber, applicationItem.NextBackupDateTimeUtc, databasesList.Count() + cfgFilesCount);
                     if (level != null)
                     {
                         await BackupHotelAsynch(level.Value);
@@ -168,9 +168,9 @@ namespace CloudDataRecoveryService.Helpers
                 {
                     aliasCfg = applicationItem.Prefix + "_CFG";
                 }
-                var FBVersion = FirebirdProvider.GetVersion(localDatabaseModel.FirebirdConfiguration.GetConnectionString(aliasCfg, applicationItem.Prefix));
+                var fbVersion = FirebirdProvider.GetVersion(localDatabaseModel.FirebirdConfiguration.GetConnectionString(aliasCfg, applicationItem.Prefix));
 
-                return new AsynchVersionResult() { Success = true, Data = FBVersion };
+                return new AsynchVersionResult() { Success = true, Data = fbVersion };
             }
             catch (Exception ex)
             {
@@ -222,7 +222,7 @@ namespace CloudDataRecoveryService.Helpers
         private async Task BackupHotelAsynch(int level)
         {
             Log.Logger.Information($"Starting => BackupHotel({level}) LICENSE=> {applicationItem.LicenseNumber} PREFIX => {applicationItem.Prefix}");
-            var HotelBackupConfiguration = GetHotelBackupConfiguration(applicationItem.Prefix, localDatabaseModel);
+            var hotelBackupConfiguration = GetHotelBackupConfiguration(applicationItem.Prefix, localDatabaseModel);
 
             // The directory name includes the local time to the second. Two runs in the same
             // second for the same name would share a directory.
@@ -240,7 +240,7 @@ namespace CloudDataRecoveryService.Helpers
             databaseTagsList.Add(new DatabaseInfo { Alias = applicationItem.Prefix + "_CFG" });
 
             var cfgConnectionString = localDatabaseModel.FirebirdConfiguration.GetConnectionString(applicationItem.Prefix + "_CFG", applicationItem.Prefix, true);
-            var databasesList = FirebirdProvider.GetHotelDatabases(HotelBackupConfiguration, cfgConnectionString);
+            var databasesList = FirebirdProvider.GetHotelDatabases(hotelBackupConfiguration, cfgConnectionString);
             Log.Logger.Information("databaseToBackup => " + JsonConvert.SerializeObject(databasesList));
 
             foreach (var dbNameTag in databasesList)
@@ -255,8 +255,8 @@ namespace CloudDataRecoveryService.Helpers
             var backupZippedFile = localBackupDirectory + "\\" + blobIdFilename;
             // The file list is taken before the zip is created, so the archive does not contain
             // itself.
-            var theFilesList = Directory.GetFiles(localBackupDirectory).ToList();
-            PKZip.CompressFiles(backupZippedFile, theFilesList);
+            var filesList = Directory.GetFiles(localBackupDirectory).ToList();
+            PKZip.CompressFiles(backupZippedFile, filesList);
             // The size is in whole KB, rounded down. For example, 1,536 bytes gives 1.
             var backupZippedFileSize = Convert.ToInt32(new FileInfo(backupZippedFile).Length / 1024);
 
@@ -264,7 +264,7 @@ namespace CloudDataRecoveryService.Helpers
             // succeed. A failure leaves it on disk.
             await uploadDatabaseZippedFileAsync(backupZippedFile, backupZippedFileSize, blobIdFilename, level, databaseTagsList);
             Directory.Delete(localBackupDirectory, true);
-            Log.Logger.Information($"BackupHotel() end.");
+            Log.Logger.Information("BackupHotel() end.");
         }
 
         private async Task BackupRetailAsync(int level)
@@ -285,13 +285,13 @@ namespace CloudDataRecoveryService.Helpers
 
             var blobIdFilename = string.Format("{0}_{1}_{2}.ZIP", applicationItem.LicenseNumber, level, DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
             var backupZippedFile = localBackupDirectory + "\\" + blobIdFilename;
-            var theFilesList = Directory.GetFiles(localBackupDirectory).ToList();
-            PKZip.CompressFiles(backupZippedFile, theFilesList);
+            var filesList = Directory.GetFiles(localBackupDirectory).ToList();
+            PKZip.CompressFiles(backupZippedFile, filesList);
             var backupZippedFileSize = Convert.ToInt32(new FileInfo(backupZippedFile).Length / 1024);
 
             await uploadDatabaseZippedFileAsync(backupZippedFile, backupZippedFileSize, blobIdFilename, level, databaseList);
             Directory.Delete(localBackupDirectory, true);
-            Log.Logger.Information($"BackupRetail() end.");
+            Log.Logger.Information("BackupRetail() end.");
         }
 
         private async Task uploadDatabaseZippedFileAsync(string backupZippedFile, int backupZippedFileSize, string blobIdFilename, int level, List<DatabaseInfo> databaseList)
@@ -315,15 +315,14 @@ namespace CloudDataRecoveryService.Helpers
                 // The SAS URI comes fresh from the server for each upload.
                 string sasUri = Convert.ToString(apiResponse.Response);
 
-                using (var theFileToUploadStream = FileHelper.GetFileStream(backupZippedFile))
+                using (var fileToUploadStream = FileHelper.GetFileStream(backupZippedFile))
                 {
-                    await BlobHelper.UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(sasUri, blobIdFilename, theFileToUploadStream, applicationItem.LicenseNumber);
+                    await BlobHelper.UploadLargeBlobWithRestAPISasPermissionOnBlobContainer(sasUri, blobIdFilename, fileToUploadStream, applicationItem.LicenseNumber);
                 }
 
                 stopwatch.Stop();
 
-                TimeSpan ts = stopwatch.Elapsed;
-                Log.Logger.Information($"Uploaded file {filename} in {ts.TotalMinutes} minutes");
+                Log.Logger.Information($"Uploaded file {filename} in {stopwatch.Elapsed.TotalMinutes} minutes");
 
                 // The upload is recorded on the server only after the blob transfer completes, so
                 // a failed transfer never registers a backup.
@@ -341,7 +340,7 @@ namespace CloudDataRecoveryService.Helpers
                 {
                     throw new Exception(apiResponse.Message);
                 }
-                Log.Information($"FileUploadedSuccessfully " + filename + " on cloud.");
+                Log.Information("FileUploadedSuccessfully " + filename + " on cloud.");
             }
             catch (Exception ex)
             {
@@ -357,7 +356,7 @@ namespace CloudDataRecoveryService.Helpers
             {
                 Log.Information($"backupOnLocalHardDisk(string {alias}, int {level}, string {backupFile})");
           
-                var filename = localDatabaseModel.FirebirdConfiguration.BinDirectory + $"nbackup.exe";
+                var filename = localDatabaseModel.FirebirdConfiguration.BinDirectory + "nbackup.exe";
                 Log.Logger.Information("backup in directory => " + localDatabaseModel.FirebirdConfiguration.BinDirectory);
                 // nbackup is run with the Firebird user for this prefix. The level decides whether
                 // the backup is full (0) or incremental against the last lower level.
@@ -490,7 +489,7 @@ namespace CloudDataRecoveryService.Helpers
                         // A failed copy is logged and thrown; the server is started again below.
                         try
                         {
-                            System.IO.File.Copy(localBackupDirectory + $"\\{RETAIL_SHOP_ALIAS}.FDB", installPath + "\\DB\\" + RETAIL_SHOP_ALIAS + ".FDB", true);
+                            File.Copy(localBackupDirectory + $"\\{RETAIL_SHOP_ALIAS}.FDB", installPath + "\\DB\\" + RETAIL_SHOP_ALIAS + ".FDB", true);
                         }
                         catch (Exception ex)
                         {
@@ -504,7 +503,7 @@ namespace CloudDataRecoveryService.Helpers
                         {
                             try
                             {
-                                System.IO.File.Copy(localBackupDirectory + db.Alias + ".FDB", installPath + "\\AZIENDE\\" + db.Alias + ".FDB", true);
+                                File.Copy(localBackupDirectory + db.Alias + ".FDB", installPath + "\\AZIENDE\\" + db.Alias + ".FDB", true);
                             }
                             catch (Exception ex)
                             {
@@ -532,11 +531,10 @@ namespace CloudDataRecoveryService.Helpers
         private string GetInstallPath()
         {
             var registryKeyName = Constants.GetRegistryKey()[applicationItem.Prefix];
-            var installPath = RegisterHelper.ReadKey32bit(RegistryHive.LocalMachine, registryKeyName, "InstallPath");
-            return installPath;
+            return RegisterHelper.ReadKey32bit(RegistryHive.LocalMachine, registryKeyName, "InstallPath");
         }
 
-        private void rebuildFirebirdDatabase(List<string> nbkFilename, string fdbFilename)
+        private void rebuildFirebirdDatabase(List<string> nbkFilesList, string fdbFilename)
         {
             try
             {
@@ -544,7 +542,7 @@ namespace CloudDataRecoveryService.Helpers
 
                 // A rebuild error is logged and thrown, before the server is stopped.
                 var filename = localDatabaseModel.FirebirdConfiguration.BinDirectory + "\\nbackup.exe";
-                var parameters = " -r \"" + fdbFilename + "\" " + string.Join(" ", nbkFilename);
+                var parameters = " -r \"" + fdbFilename + "\" " + string.Join(" ", nbkFilesList);
                 Log.Information(filename + " " + parameters);
                 Utils.ProcessWaitForExit(filename, parameters);
             }
@@ -575,12 +573,12 @@ namespace CloudDataRecoveryService.Helpers
 
         /// <summary>
         /// Picks backup ids to delete, in order of priority, until currentKb is no longer above
-        /// gbSizeNotToExceed. The two values are compared directly. Each step runs only while the
+        /// kbSizeNotToExceed. The two values are compared directly. Each step runs only while the
         /// total is still over the limit, and each step subtracts the size of what it picked.
         /// Deleted backups are ignored. Every backup handled here must have Dependencies with
         /// RestoreL0 set.
         /// </summary>
-        public List<int> BackupToRemoveAutomatically(List<CloudDataRecoveryBackupItem> backupsList, int currentKb, double gbSizeNotToExceed)
+        public List<int> BackupToRemoveAutomatically(List<CloudDataRecoveryBackupItem> backupsList, int currentKb, double kbSizeNotToExceed)
         {
             List<CloudDataRecoveryBackupItem> level0BackUps = backupsList.Where(backup => backup.Level == 0 && !backup.Deleted).ToList();
             List<CloudDataRecoveryBackupItem> level1BackUps = backupsList.Where(backup => backup.Level == 1 && !backup.Deleted).ToList();
@@ -593,7 +591,7 @@ namespace CloudDataRecoveryService.Helpers
             List<int> idsToRemove = new List<int>();
 
             //CASO 1: restore di livello 2 il cui backup è automaticamente eliminato
-            if (currentKb > gbSizeNotToExceed)
+            if (currentKb > kbSizeNotToExceed)
             {
                 //cerco nei backups di livello 2 quelli che fanno riferimento ad un L0 più vecchio
                 //L0 più vecchio di lastReferencingLevel0Backup
@@ -610,7 +608,7 @@ namespace CloudDataRecoveryService.Helpers
             }
 
             //CASO 2: restore di livello 1 il cui backup è automaticamente eliminato
-            if (currentKb > gbSizeNotToExceed)
+            if (currentKb > kbSizeNotToExceed)
             {
                 //cerco nei backups di livello 1 quelli che fanno riferimento ad un L0 più vecchio
                 var idsCase2 = OldReferencingBackups(level1BackUps, lastReferencingL0Backup.CreationDateTime)
@@ -626,7 +624,7 @@ namespace CloudDataRecoveryService.Helpers
             }
 
             //CASO 3: elimino backup di livello 0
-            if (currentKb > gbSizeNotToExceed)
+            if (currentKb > kbSizeNotToExceed)
             {
                 //cerco nei backups di livello 0 quelli che fanno riferimento ad un L0 più vecchio
                 var idsCase3 = OldReferencingBackups(level0BackUps, lastReferencingL0Backup.CreationDateTime)
@@ -643,7 +641,7 @@ namespace CloudDataRecoveryService.Helpers
             }
 
             //CASO 4: eliminazione autonatica L2 arrivati a 84 giorni
-            if (currentKb > gbSizeNotToExceed)
+            if (currentKb > kbSizeNotToExceed)
             {
                 // This case goes by age alone, regardless of chain, once a level 2 backup is more
                 // than 84 days older than today's date.
@@ -661,7 +659,7 @@ namespace CloudDataRecoveryService.Helpers
             }
 
             //CASO 5: eliminazione autonatica L1 che non hanno L2 ma arrivati a 84 giorni
-            if (currentKb > gbSizeNotToExceed)
+            if (currentKb > kbSizeNotToExceed)
             {
                 // A level 1 backup is removed by age only when no level 2 backup lists it as its
                 // level 1 parent. The match is made on exact creation time.
