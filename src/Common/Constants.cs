@@ -101,9 +101,7 @@ namespace CloudDataRecoveryService.Common
         public static string GetFirebirdConnectionString()
         {
             // Yields an empty string, not null, when the setting is absent.
-            var connectionString = Convert.ToString(ConfigurationManager.AppSettings["FirebirdConnectionString"]);
-
-            return connectionString;
+            return Convert.ToString(ConfigurationManager.AppSettings["FirebirdConnectionString"]);
         }
 
         #region ComboBox Datasource

@@ -97,7 +97,7 @@ namespace CloudDataRecoveryService.Common
                         var dmHelper = new DatabaseManagerHelper(apiResponse.Response.LicenseNumber);
                         if (backupsList != null && currentKBUsed.HasValue)
                         {
-                            var idsToRemove = dmHelper.BackupToRemoveAutomatically(backupsList, (int)currentKBUsed, (double)totalKBDisponibleBeforeSendEmail);
+                            var idsToRemove = dmHelper.BackupToRemoveAutomatically(backupsList, (int)currentKBUsed, totalKBDisponibleBeforeSendEmail);
                             if (idsToRemove.Count > 0)
                                 dmHelper.DeleteBackups(idsToRemove);
 
@@ -206,7 +206,7 @@ namespace CloudDataRecoveryService.Common
                 {
                     string setupPathFileName = workingSpaceDirectory + "\\" + matchString.Replace("https://updates.example/app-update/downloads/", "");
 
-                    using (System.Net.WebClient client = new WebClient())
+                    using (WebClient client = new WebClient())
                     {
                         Console.WriteLine("Downloading File \"{0}\" from \"{1}\"", matchString, setupPathFileName);
                         client.DownloadFile(matchString, setupPathFileName);
@@ -234,7 +234,7 @@ namespace CloudDataRecoveryService.Common
         public static void ExtractAll(string sourceArchiveFileName, string destinationDirectory)
         {
             {
-                using (var stream = System.IO.File.OpenRead(sourceArchiveFileName))
+                using (var stream = File.OpenRead(sourceArchiveFileName))
                 {
 
                     using (var reader = ArchiveFactory.Open(stream))
@@ -298,7 +298,7 @@ namespace CloudDataRecoveryService.Common
             }
             catch (Exception ex)
             {
-                ex = Garverio.Core.Helpers.ErrorHelper.GetInnerException(ex);
+                ex = ErrorHelper.GetInnerException(ex);
                 apiResult = new ApiResponseCloudDataRecoveryBackups() { Status = false, Message = ex.Message };
             }
 
