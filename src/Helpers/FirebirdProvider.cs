@@ -28,8 +28,7 @@ namespace CloudDataRecoveryService.Helpers
                 Connection = connection,
                 CommandType = CommandType.Text
             };
-            FbDataReader dataReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
-            return dataReader;
+            return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
         }
         /// <summary>
         /// Returns 0.0 if the query yields no row; if several rows came back, the last one would
@@ -38,11 +37,11 @@ namespace CloudDataRecoveryService.Helpers
         public static FBVersion GetVersion(string connectionString)
         {
             FBVersion result = new FBVersion();
-            using (FbConnection FBconnection = new FbConnection(connectionString))
+            using (FbConnection connection = new FbConnection(connectionString))
             {
                 string query = @"SELECT rdb$get_context('SYSTEM', 'ENGINE_VERSION') as version from rdb$database;";
 
-                FbDataReader reader = GetFbDataReader(FBconnection, query);
+                FbDataReader reader = GetFbDataReader(connection, query);
                 if (!reader.IsClosed)
                 {
                     while (reader.Read())
@@ -54,7 +53,7 @@ namespace CloudDataRecoveryService.Helpers
                         result.MinorVersion = Convert.ToInt32(version.Split(".".ToCharArray())[1]);
                     }
                 }
-                FBconnection.Close();
+                connection.Close();
                 // Clears every pool in the process, not just this connection string's, so no
                 // pooled attachment lingers on the server.
                 FbConnection.ClearAllPools();
@@ -169,7 +168,7 @@ namespace CloudDataRecoveryService.Helpers
         private static string NameToAlias(string name)
         {
             StringBuilder result = new StringBuilder();
-            var supported_char_spacial = new List<string>() { "!", "$", "%", "&", "@", "(", ")", "+", ",", "-", ".", ";", "[", "]", "^", "_", "{", "}", "~" };
+            var supported_char_special = new List<string>() { "!", "$", "%", "&", "@", "(", ")", "+", ",", "-", ".", ";", "[", "]", "^", "_", "{", "}", "~" };
             // "@" also sits in the special list, which is checked first, so it is kept and never
             // turned into "A".
             var supported_char_a = new List<string>() { "à", "á", "â", "ã", "ä", "å", "À", "Á", "Ã", "Â", "Ä", "Å", "@" };
@@ -194,7 +193,7 @@ namespace CloudDataRecoveryService.Helpers
                 {
                     result.Append(c);
                 }
-                else if (supported_char_spacial.Contains(c.ToString()))
+                else if (supported_char_special.Contains(c.ToString()))
                 {
                     result.Append(c);
                 }
