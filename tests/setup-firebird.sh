@@ -55,4 +55,6 @@ SQL
 create AZIENDE P_CFG PUSER "CREATE TABLE AZIENDE (NOME VARCHAR(60)); INSERT INTO AZIENDE VALUES ('Hotel Uno'); INSERT INTO AZIENDE VALUES ('Hotel Due');"
 for db in P_HOTEL~UNO P_HOTEL~DUE; do create AZIENDE "$db" PUSER "CREATE TABLE PRENOTAZIONI (NOTA VARCHAR(60));"; done
 create DB SHOPAUTO RUSER "CREATE TABLE VENDITE (NOTA VARCHAR(60));"
-csharp -e 'foreach (var product in new[] { "Hotel Automation Plus", "Retail Shop Automation" }) Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Garverio\" + product + @"\", "InstallPath", "'$data'");'
+# Mono's registry arms a timer to save a changed key; the second's wait lets its scheduler thread
+# settle before exit, as an exit that aborts it while it sorts its timers crashes Mono 6.8.
+csharp -e 'foreach (var product in new[] { "Hotel Automation Plus", "Retail Shop Automation" }) Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Garverio\" + product + @"\", "InstallPath", "'$data'"); System.Threading.Thread.Sleep(1000);'
