@@ -24,6 +24,8 @@ namespace CloudDataRecoveryService
     {
         private TimerExtended timer;
         private IContainer components;
+        // Set by OnStop, so a run still under way then arms no further timer.
+        private volatile bool stopping;
 
         public CloudDataRecoveryService()
         {
@@ -109,6 +111,7 @@ namespace CloudDataRecoveryService
         /// </summary>
         protected override void OnStop()
         {
+            stopping = true;
             WaitEndProcess(30);
 
             if (timer != null)
@@ -129,10 +132,15 @@ namespace CloudDataRecoveryService
         /// <summary>
         /// Re-reads the local database on every call, so it sees changes saved by the previous run
         /// or by cleanup. Any exception is logged and swallowed, which leaves no timer armed until
-        /// the next start.
+        /// the next start. Once the service is stopping it arms nothing.
         /// </summary>
         private void prepareNextTimer()
         {
+            if (stopping)
+            {
+                return;
+            }
+
             try
             {
                 var sw = Stopwatch.StartNew();

@@ -107,6 +107,29 @@ namespace CloudDataRecoveryService.Tests
         }
 
         [Fact]
+        public async Task AStopAfterARunsBackupStepLeavesNoTimerArmedOnceTheRunEnds()
+        {
+            Install("G");
+            var license = NewLicense("973");
+            Save(Item(license, "G", DateTime.UtcNow.AddMinutes(-1)));
+            LastServiceBackupErrorHelper.ClearLastError();
+            var service = new TestService();
+
+            var run = Task.Run(() => service.OnElapsed(new TimerExtended(license, ApiKey, "973"), Args));
+            // The refused backup is flagged as its step ends; the run then waits 5 s to re-arm.
+            for (var i = 0; i < 200 && !LastServiceBackupErrorHelper.ExistsLastError(); i++)
+            {
+                await Task.Delay(50);
+            }
+            service.Stop();
+            await run;
+
+            var timer = service.Timer;
+            timer?.Dispose();
+            Assert.Null(timer);
+        }
+
+        [Fact]
         public void ADueBackupWhoseLicenceIsRefusedIsFlaggedRetriedInAnHourAndReArmed()
         {
             Install("G");
